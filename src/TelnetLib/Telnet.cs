@@ -969,6 +969,41 @@ namespace Evletia.CommLib.TelnetLib
 	///////////////////////////////////////////////////////////////////
 
 	/// <summary>
+	/// Base class of the exceptions thrown by the telnet library.
+	/// </summary>
+	public class TelnetException : Exception
+	{
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		public TelnetException()
+		{
+		}
+
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		/// <param name="message">What went wrong</param>
+		public TelnetException(string message) : base(message)
+		{
+		}
+	}
+
+	/// <summary>
+	/// The connection could not be made, or is not open for sending.
+	/// </summary>
+	public class ConnectionErrorException : TelnetException
+	{
+		/// <summary>
+		/// Constructor.
+		/// </summary>
+		/// <param name="message">What went wrong</param>
+		public ConnectionErrorException(string message) : base(message)
+		{
+		}
+	}
+
+	/// <summary>
 	/// Connection was closed because of timeout while
 	/// waiting for data from Server.
 	/// </summary>
