@@ -63,6 +63,11 @@ namespace Evletia.CommLib.TelnetLib
 
 		private Regex                   rgxWelcome;
 
+		// AsyncSend locks this, not the instance, which Send holds while it waits for the reply.
+		private object                  sendLock = new object();
+		// The log is written from the receive and the sending threads, one line at a time.
+		private object                  logLock = new object();
+
 		/// <summary>
 		/// Occurs when new data arrives.
 		/// </summary>
@@ -300,14 +305,17 @@ namespace Evletia.CommLib.TelnetLib
 		/// <param name="logFileMode">Mode the log file is accessed</param>
 		public void EnableLogging(string filename, LogFileMode logFileMode)
 		{
-			if (loggingEnabled == true)
-				DisableLogging();
-			
-			loggingEnabled = true;
+			lock(logLock)
+			{
+				if (loggingEnabled == true)
+					DisableLogging();
+				
+				loggingEnabled = true;
 
-            // A logging session already open is closed first, so only one StreamWriter is open at
-            // a time.
-            logFile = new StreamWriter(filename, (logFileMode==LogFileMode.Append) ? true : false);
+				// A logging session already open is closed first, so only one StreamWriter is open at
+				// a time.
+				logFile = new StreamWriter(filename, (logFileMode==LogFileMode.Append) ? true : false);
+			}
 		}
 
         /// <summary>
@@ -324,11 +332,14 @@ namespace Evletia.CommLib.TelnetLib
 		/// </summary>
 		public void DisableLogging()
 		{
-			if (loggingEnabled == true)
+			lock(logLock)
 			{
-                loggingEnabled = false;
-				logFile.Flush();
-				logFile.Close();
+				if (loggingEnabled == true)
+				{
+					loggingEnabled = false;
+					logFile.Flush();
+					logFile.Close();
+				}
 			}
 		}
 		
@@ -408,6 +419,8 @@ namespace Evletia.CommLib.TelnetLib
 					// Throws on timeout but does not close the socket that is still connecting.
 					if (connectingSynchronously && !connectEvent.WaitOne(connectTimeout, false))
 						throw new ConnectionErrorException("Connect: Timed out!");
+					if (connectingSynchronously && connectionState != ConnectionState.Connected)
+						throw new ConnectionErrorException("Connect: Failed [" + hostAddress + "/" + hostPort.ToString() + "]");
 				}
 				catch (SocketException ex)
 				{
@@ -432,7 +445,7 @@ namespace Evletia.CommLib.TelnetLib
 		/// <param name="data">Data send to the server</param>
 		public void AsyncSend(string data)
 		{
-			lock(this)
+			lock(sendLock)
 			{
 				if (this.ConnectionState != ConnectionState.Disconnected && data != null)
 				{
@@ -542,7 +555,6 @@ namespace Evletia.CommLib.TelnetLib
                 else
                     returnData += tLastReceivedData;
                 
-                dataReceivedEvent.Reset();
                 Thread.Sleep(0);
             }
             
@@ -629,11 +641,14 @@ namespace Evletia.CommLib.TelnetLib
 		/// <param name="dataDirection">The direction the data was sent</param>
 		private void LogData(string data, DataDirection dataDirection)
 		{
-			if (loggingEnabled)
+			lock(logLock)
 			{
-				DateTime dt = DateTime.Now;
-				string dirTag = dataDirection == DataDirection.Send ? " --->" : " <---";
-				logFile.WriteLine("[" + dt.ToLongTimeString() + "]" + dirTag + data);
+				if (loggingEnabled)
+				{
+					DateTime dt = DateTime.Now;
+					string dirTag = dataDirection == DataDirection.Send ? " --->" : " <---";
+					logFile.WriteLine("[" + dt.ToLongTimeString() + "]" + dirTag + data);
+				}
 			}
 		}
 
@@ -659,10 +674,16 @@ namespace Evletia.CommLib.TelnetLib
             welcomeTextEvent.Reset();
 			Socket tSocket = (Socket)ar.AsyncState;
 
-			// Starts the receive loop only on success, but the code below still marks the state
-			// Connected whether or not the socket connected.
-			if (tSocket.Connected)
-				tSocket.BeginReceive(rcvBuffer, 0, rcvBuffer.Length, SocketFlags.None, rcvCallbackProc, tSocket);
+			// A failed connect goes back to Disconnected; a blocking Connect then throws.
+			if (!tSocket.Connected)
+			{
+				tSocket.Close();
+				telnetSocket = null;
+				SetConnectionState(ConnectionState.Disconnected);
+				connectEvent.Set();
+				return;
+			}
+			tSocket.BeginReceive(rcvBuffer, 0, rcvBuffer.Length, SocketFlags.None, rcvCallbackProc, tSocket);
             
             // A blocking connect holds this callback thread until the welcome token matches, using
             // what is left of connectTimeout minus 100 ms, so connectEvent is set only after that.
@@ -677,10 +698,11 @@ namespace Evletia.CommLib.TelnetLib
             }
 
 			// State becomes Connected only after the welcome wait, which lets ReceiveCallback
-			// gather welcome text while it is still Connecting.
-			connectEvent.Set();
+			// gather welcome text while it is still Connecting, and before connectEvent, so a
+			// blocking Connect returns Connected.
             wasConnected = true;
 			SetConnectionState(ConnectionState.Connected);
+			connectEvent.Set();
 		}
 
 		/// <summary>
@@ -714,11 +736,11 @@ namespace Evletia.CommLib.TelnetLib
 		/// <param name="ar">State</param>
 		private void ReceiveCallback(IAsyncResult ar)
 		{
+            Socket tSocket = (Socket)ar.AsyncState;
             if (this.ConnectionState != ConnectionState.Disconnected)
             {
                 try
                 {
-                    Socket tSocket = (Socket)ar.AsyncState;
                     int bytesRead = tSocket.EndReceive(ar);
 
                     if (bytesRead > 0) 
@@ -726,15 +748,21 @@ namespace Evletia.CommLib.TelnetLib
                         if (KeepAlive) 
                             keepAliveTimer.Stop();
 
-                        // Telnet option bytes are taken out here, so lastReceivedData holds only
+                        // Telnet option bytes are taken out here, so receivedData holds only
                         // the payload text; a buffer made up only of options gives an empty
-                        // string.
-                        lastReceivedData = optionProc.ExtractOptions(rcvBuffer, bytesRead);
+                        // string. Send may clear lastReceivedData as soon as it is set, so the
+                        // rest of this callback reads the local copy, and logs it before Send
+                        // is signalled.
+                        string receivedData = optionProc.ExtractOptions(rcvBuffer, bytesRead);
+                        lastReceivedData = receivedData;
+
+                        if (loggingEnabled)
+                            LogDataRcv(receivedData);
                         
                         // call received data events
-                        if (lastReceivedData != "" && this.onReceiveHandler != null)
+                        if (receivedData != "" && this.onReceiveHandler != null)
                             foreach (ReceivedDataHandler handler in onReceiveHandler.GetInvocationList())
-                                handler.BeginInvoke(this, new ReceivedDataEventArgs(lastReceivedData), null, null);
+                                handler.BeginInvoke(this, new ReceivedDataEventArgs(receivedData), null, null);
                         
                         // let anyone waiting on new data know its here
                         dataReceivedEvent.Set();
@@ -746,30 +774,31 @@ namespace Evletia.CommLib.TelnetLib
                         // The welcome text builds up only while the state is still Connecting;
                         // once ConnectCallback marks the link Connected, later data no longer
                         // reaches serverWelcomeText.
-                        if (lastReceivedData != "")
+                        if (receivedData != "")
                             if (bytesRead > 0 && this.ConnectionState == ConnectionState.Connecting)
                             {
-                                serverWelcomeText += lastReceivedData;
+                                serverWelcomeText += receivedData;
                                 if (rgxWelcome.Match(serverWelcomeText).Success)
                                     welcomeTextEvent.Set();
                             }
-                        
-                        if (loggingEnabled)
-                            LogDataRcv(lastReceivedData);
 
                         if (KeepAlive) 
                             keepAliveTimer.Start();
                     }
+                    else
+                    {
+                        // a zero-byte read: the server closed the connection
+                        Close(tSocket);
+                        return;
+                    }
 
                     // so we can see cancel if we are shutting down
                     System.Threading.Thread.Sleep(0);
-                    // Always re-arms the receive, even after a zero-byte read, so the loop runs
-                    // until the state becomes Disconnected or the socket throws.
                     tSocket.BeginReceive(rcvBuffer, 0, rcvBuffer.Length, SocketFlags.None, rcvCallbackProc, tSocket);
                 }
                 catch (SocketException)
                 {
-                    Close();
+                    Close(tSocket);
                 }
                 catch (ObjectDisposedException) {}
             }
@@ -897,6 +926,20 @@ namespace Evletia.CommLib.TelnetLib
 				if (onConnectionStatusChanged != null)
 					foreach (ConnectionStatusHandler handler in onConnectionStatusChanged.GetInvocationList())
 						handler.BeginInvoke(this, new ConnectionStatusEventArgs(ConnectionState), null, null);
+			}
+		}
+
+		/// <summary>
+		/// Shutdown/close the connection if the socket is still the one in use, so that the late
+		/// callback of a socket closed before a reconnect leaves the new connection alone.
+		/// </summary>
+		/// <param name="socket">The socket whose callback saw the connection end</param>
+		private void Close(Socket socket)
+		{
+			lock(this)
+			{
+				if (socket == telnetSocket)
+					Close();
 			}
 		}
 
