@@ -116,7 +116,7 @@ namespace Evletia.CommLib.TelnetLib.Tests
 		}
 
 		[Fact]
-		public void SendReturnsWhenTheServerNegotiatesWhileItWaits()
+		public async Task SendReturnsWhenTheServerNegotiatesWhileItWaits()
 		{
 			Telnet telnet = new Telnet();
 
@@ -133,13 +133,13 @@ namespace Evletia.CommLib.TelnetLib.Tests
 				Assert.Equal("ok\r\n> ", telnet.Send("cmd\r\n", new string[] {"> "}, 5000));
 				Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
 				Assert.Equal(new byte[] {IAC, DONT, Echo}, Read(peer, 3));
-				script.Wait();
+				await script;
 			}
 			telnet.Disconnect();
 		}
 
 		[Fact]
-		public void ReplyIsLoggedBeforeSendReturnsIt()
+		public async Task ReplyIsLoggedBeforeSendReturnsIt()
 		{
 			string path = Path.GetTempFileName();
 			Telnet telnet = new Telnet();
@@ -156,7 +156,7 @@ namespace Evletia.CommLib.TelnetLib.Tests
 				});
 				Assert.Equal("ok>", telnet.Send("cmd\r\n", new string[] {">"}, 5000));
 				telnet.DisableLogging();
-				script.Wait();
+				await script;
 			}
 			telnet.Disconnect();
 
@@ -166,7 +166,7 @@ namespace Evletia.CommLib.TelnetLib.Tests
 		}
 
 		[Fact]
-		public void SendTakesAReplyThatArrivesInTwoReads()
+		public async Task SendTakesAReplyThatArrivesInTwoReads()
 		{
 			Telnet telnet = new Telnet();
 
@@ -183,7 +183,7 @@ namespace Evletia.CommLib.TelnetLib.Tests
 				// chunk arrives while Send is still scanning the first.
 				string reply = telnet.Send("cmd\r\n", new string[] {"(x+x+)+y", "# "}, 10000);
 				Assert.Equal(new string('x', 22) + "\r\n# ", reply);
-				script.Wait();
+				await script;
 			}
 			telnet.Disconnect();
 		}
