@@ -44,13 +44,13 @@ namespace Evletia.CommLib.TelnetLib
 		NOP = 0xF1,   // Do Nothing Command
 
 		// Terminal Types
-		IS = 0x30,
-		SEND = 0x31,
-		INFO = 0x32,
-		VAR = 0x30,
-		VALUE = 0x31,
-		ESC = 0x32,
-		USERVAR = 0x33,
+		IS = 0x00,
+		SEND = 0x01,
+		INFO = 0x02,
+		VAR = 0x00,
+		VALUE = 0x01,
+		ESC = 0x02,
+		USERVAR = 0x03,
 			
 		// Common Options
 		NAWS = 0x1F,  // Negotiate about window size
@@ -82,7 +82,7 @@ namespace Evletia.CommLib.TelnetLib
 		/// <summary>
 		/// Terminal type options are supported.
 		/// </summary>
-		TerminalType = 3,
+		TerminalType = 8,
 
 		/// <summary>
 		/// Windows size options are supported.

@@ -76,8 +76,8 @@ namespace Evletia.CommLib.TelnetLib.Tests
 		public void TerminalTypeIsRefusedAndSplitCommandsStayWhole()
 		{
 			Telnet telnet = new Telnet();
-			// Echo and SuppressGoAheads together hold all the bits of the TerminalType flag.
-			telnet.ClientOptions = SupportsOptions.Echo | SupportsOptions.SuppressGoAheads;
+			// The TerminalType flag shares no bit with Echo, which the client does not support here.
+			telnet.ClientOptions = SupportsOptions.TerminalType;
 			telnet.ServerOptions = SupportsOptions.Null;
 			object gate = new object();
 			string received = "";
@@ -88,7 +88,7 @@ namespace Evletia.CommLib.TelnetLib.Tests
 				Write(peer, IAC, DO, TerminalType, IAC, SB, TerminalType, 1, IAC, SE, IAC, NOP, (byte)'x', IAC);
 				Thread.Sleep(200);
 				Write(peer, WILL, SuppressGoAheads, IAC, DO, Echo, (byte)'y');
-				byte[] expected = {IAC, WONT, TerminalType, IAC, DONT, SuppressGoAheads, IAC, WILL, Echo};
+				byte[] expected = {IAC, WONT, TerminalType, IAC, DONT, SuppressGoAheads, IAC, WONT, Echo};
 				Assert.Equal(expected, Read(peer, expected.Length));
 
 				TelnetServerFixture.WaitFor(() => { lock (gate) return received == "xy"; }, 5000, "the data");
