@@ -67,6 +67,10 @@ namespace Evletia.CommLib.TelnetLib
 		private object                  sendLock = new object();
 		// The log is written from the receive and the sending threads, one line at a time.
 		private object                  logLock = new object();
+		// While Send waits for a reply, the receive thread adds each chunk to lastReceivedData
+		// and Send takes it, both under this lock.
+		private object                  receiveLock = new object();
+		private bool                    awaitingReply;
 
 		/// <summary>
 		/// Occurs when new data arrives.
@@ -416,9 +420,14 @@ namespace Evletia.CommLib.TelnetLib
 					connectEvent.Reset();
 					telnetSocket.BeginConnect(endpoint, connectCallbackProc, telnetSocket);
 
-					// Throws on timeout but does not close the socket that is still connecting.
+					// On timeout the socket still connecting is closed, so a later Connect starts afresh.
 					if (connectingSynchronously && !connectEvent.WaitOne(connectTimeout, false))
+					{
+						telnetSocket.Close();
+						telnetSocket = null;
+						SetConnectionState(ConnectionState.Disconnected);
 						throw new ConnectionErrorException("Connect: Timed out!");
+					}
 					if (connectingSynchronously && connectionState != ConnectionState.Connected)
 						throw new ConnectionErrorException("Connect: Failed [" + hostAddress + "/" + hostPort.ToString() + "]");
 				}
@@ -435,6 +444,7 @@ namespace Evletia.CommLib.TelnetLib
 	 	public void Dispose()
 	 	{
 			Close();
+			keepAliveTimer.Close();
 	 		base.Dispose();
 	 	}
 
@@ -512,6 +522,11 @@ namespace Evletia.CommLib.TelnetLib
             // end this wait early.
             dataSentEvent.Reset();
             dataReceivedEvent.Reset();
+            lock(receiveLock)
+            {
+                lastReceivedData = "";
+                awaitingReply = true;
+            }
             
             AsyncSend(data);
             
@@ -537,19 +552,21 @@ namespace Evletia.CommLib.TelnetLib
                 if (!eventReceived)
                     break;
                 
-                // Takes the received chunk and clears the shared field; data that arrives before
-                // this line and overwrites lastReceivedData is lost.
-                tLastReceivedData = lastReceivedData;
-                lastReceivedData = "";
+                // Takes all the chunks received since the last take and clears the shared field.
+                lock(receiveLock)
+                {
+                    tLastReceivedData = lastReceivedData;
+                    lastReceivedData = "";
+                }
                 
-                // Each chunk is scanned alone, so an end token split across two receives is not
+                // The whole reply so far is scanned, so an end token split across two receives is
                 // matched.
-                int endIndex = ScanForEndTokens(tLastReceivedData, endTokens);
+                int endIndex = ScanForEndTokens(returnData + tLastReceivedData, endTokens);
                 if (endIndex >= 0)
                 {
-                    // Text after the token in the same chunk is dropped; returnData starts null,
-                    // and null plus a string yields that string.
-                    returnData += tLastReceivedData.Substring(0, endIndex);
+                    // Text after the token is dropped; returnData starts null, and null plus a
+                    // string yields that string.
+                    returnData = (returnData + tLastReceivedData).Substring(0, endIndex);
                     endFound = true;
                 }
                 else
@@ -558,6 +575,9 @@ namespace Evletia.CommLib.TelnetLib
                 Thread.Sleep(0);
             }
             
+            lock(receiveLock)
+                awaitingReply = false;
+
             // TimeoutException carries the partial reply, which is null if nothing arrived at all.
             if (!endFound)
                 throw new TimeoutException(hostAddress, hostPort, data, commandTimeout, returnData);
@@ -674,10 +694,13 @@ namespace Evletia.CommLib.TelnetLib
             welcomeTextEvent.Reset();
 			Socket tSocket = (Socket)ar.AsyncState;
 
-			// A failed connect goes back to Disconnected; a blocking Connect then throws.
+			// A failed connect goes back to Disconnected, and a blocking Connect then throws; a
+			// socket that a timed-out Connect has given up leaves a later connection alone.
 			if (!tSocket.Connected)
 			{
 				tSocket.Close();
+				if (telnetSocket != null && tSocket != telnetSocket)
+					return;
 				telnetSocket = null;
 				SetConnectionState(ConnectionState.Disconnected);
 				connectEvent.Set();
@@ -726,8 +749,21 @@ namespace Evletia.CommLib.TelnetLib
 			}
 			catch (SocketException ex)
 			{
-				ReportError("Send callback failed", ex);
+				// Nothing can catch an exception thrown on this pool thread, and the late callback
+				// of a socket closed before a reconnect leaves the new connection alone.
+				lock(this)
+				{
+					if (ar.AsyncState == telnetSocket)
+					{
+						try
+						{
+							ReportError("Send callback failed", ex);
+						}
+						catch (SystemException) {}
+					}
+				}
 			}
+			catch (ObjectDisposedException) {}
 		}
 
 		/// <summary>
@@ -750,11 +786,13 @@ namespace Evletia.CommLib.TelnetLib
 
                         // Telnet option bytes are taken out here, so receivedData holds only
                         // the payload text; a buffer made up only of options gives an empty
-                        // string. Send may clear lastReceivedData as soon as it is set, so the
-                        // rest of this callback reads the local copy, and logs it before Send
-                        // is signalled.
+                        // string. Send may take lastReceivedData as soon as it is added to, so
+                        // the rest of this callback reads the local copy, and logs it before
+                        // Send is signalled.
                         string receivedData = optionProc.ExtractOptions(rcvBuffer, bytesRead);
-                        lastReceivedData = receivedData;
+                        lock(receiveLock)
+                            if (awaitingReply)
+                                lastReceivedData += receivedData;
 
                         if (loggingEnabled)
                             LogDataRcv(receivedData);
@@ -950,10 +988,10 @@ namespace Evletia.CommLib.TelnetLib
 		{
 			lock(this)
 			{
-				// Close disposes the timer, and the code never makes a new one, so keep-alive
-				// cannot resume on this instance after a reconnect.
+				// The timer is only stopped, so keep-alive can be turned on again after a reconnect;
+				// Dispose releases it.
 				KeepAlive = false;
-				keepAliveTimer.Close();
+				keepAliveTimer.Stop();
 
 				// Disconnecting and Disconnected skip the shutdown, so calling Close more than
 				// once does no harm.

@@ -177,12 +177,20 @@ namespace Evletia.CommLib.TelnetLib.Tests
 					Read(peer, 5);
 					Write(peer, Encoding.ASCII.GetBytes(new string('x', 22) + "\r\n"));
 					Thread.Sleep(100);
+					Write(peer, Encoding.ASCII.GetBytes("a"));
+					Thread.Sleep(100);
 					Write(peer, Encoding.ASCII.GetBytes("# "));
+					Read(peer, 5);
+					Write(peer, Encoding.ASCII.GetBytes("ok\r\n#"));
+					Thread.Sleep(300);
+					Write(peer, Encoding.ASCII.GetBytes(" "));
 				});
-				// The first token backtracks for about a second on the first chunk, so the second
-				// chunk arrives while Send is still scanning the first.
+				// The first token backtracks for about a second on the first chunk, so the next two
+				// chunks arrive while Send is still scanning the first.
 				string reply = telnet.Send("cmd\r\n", new string[] {"(x+x+)+y", "# "}, 10000);
-				Assert.Equal(new string('x', 22) + "\r\n# ", reply);
+				Assert.Equal(new string('x', 22) + "\r\na# ", reply);
+				// the end token itself is split between two reads
+				Assert.Equal("ok\r\n# ", telnet.Send("cmd\r\n", new string[] {"# "}, 5000));
 				await script;
 			}
 			telnet.Disconnect();
@@ -205,6 +213,21 @@ namespace Evletia.CommLib.TelnetLib.Tests
 			Assert.Equal(ConnectionState.Disconnected, telnet.ConnectionState);
 			lock (states)
 				Assert.DoesNotContain(ConnectionState.Connected, states);
+
+			// A listener with a full backlog drops the next connect, so that Connect times out.
+			TcpListener full = new TcpListener(IPAddress.Loopback, 0);
+			full.Start(1);
+			List<TcpClient> queued = new List<TcpClient>();
+			do
+				queued.Add(new TcpClient());
+			while (queued[queued.Count - 1].ConnectAsync("127.0.0.1", ((IPEndPoint)full.LocalEndpoint).Port).Wait(500));
+			telnet.ConnectTimeout = 1000;
+			Assert.Equal("Connect: Timed out!", Assert.Throws<ConnectionErrorException>(() => telnet.Connect("127.0.0.1", ((IPEndPoint)full.LocalEndpoint).Port)).Message);
+			Assert.Equal(ConnectionState.Disconnected, telnet.ConnectionState);
+			using (ConnectPeer(telnet))
+				telnet.Disconnect();
+			queued.ForEach(client => client.Close());
+			full.Stop();
 		}
 	}
 }
