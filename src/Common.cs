@@ -16,9 +16,9 @@ namespace Evletia.CommLib
         /// <returns></returns>
         public static bool IsIpAddress(string ipAddress)
         {
-            // Not anchored, so a name that holds a dotted quad anywhere inside it counts as an
-            // address; int.Parse throws on digit runs too long for an int.
-            Regex rx = new Regex(@"(\d+)\.(\d+)\.(\d+)\.(\d+)");
+            // Anchored, so only a whole dotted quad counts as an address; int.Parse throws on
+            // digit runs too long for an int.
+            Regex rx = new Regex(@"^(\d+)\.(\d+)\.(\d+)\.(\d+)$");
 
             Match match = rx.Match(ipAddress);
 

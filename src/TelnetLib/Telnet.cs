@@ -890,12 +890,12 @@ namespace Evletia.CommLib.TelnetLib
         /// <param name="e">Exception that was hit</param>
 		private void ReportError(string msg, SocketException e)
 		{
-			// Disconnect runs first so the link is torn down before the error is logged and thrown
-			// back to the caller.
-			Disconnect();
-			
+			// The error is logged first, as Disconnect turns logging off; then the link is torn
+			// down and the error is thrown back to the caller.
 			if (loggingEnabled)
 				LogDataSnd("ERROR: " + msg);
+
+			Disconnect();
 
 			// Every socket failure is rethrown as a SystemException that wraps the original
 			// SocketException.
