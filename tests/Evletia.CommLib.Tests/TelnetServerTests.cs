@@ -39,7 +39,7 @@ namespace Evletia.CommLib.TelnetLib.Tests
 			TelnetTimeoutException timeout = Assert.Throws<TelnetTimeoutException>(() => telnet.Send("echo hi\r\n", new string[] {"never-sent"}, 1000));
 			Assert.Equal("echo hi\r\n", timeout.Command);
 
-			// sends that complete after their link is closed must not end the process
+			// sends that complete after their link is closed neither end the process nor close the next link
 			for (int i = 0; i < 10; i++)
 			{
 				telnet.AsyncSend("echo\r\n");
