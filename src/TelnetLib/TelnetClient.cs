@@ -30,11 +30,8 @@ namespace Evletia.CommLib.TelnetLib
 	/// </summary>
 	enum OptionChars : byte
 	{
-		// Special Options
+		// Special Options: the RFC 854 command bytes that follow IAC (0xFF)
 		DO = 0xFD,    // Positive Inquiry
-		/// <summary>
-		/// These are the RFC 854 command bytes that follow IAC (0xFF).
-		/// </summary>
 		DONT = 0xFE,  // Negative Inquiry
 		WILL = 0xFB,  // Positive Declaration
 		WONT = 0xFC,  // Negative Declaration
@@ -63,7 +60,7 @@ namespace Evletia.CommLib.TelnetLib
 	/// Specifies what options the client or server supports.
 	/// </summary>
 	[Flags]
-		public enum SupportsOptions
+	public enum SupportsOptions
 	{
 		/// <summary>
 		/// No options are supported.
