@@ -11,7 +11,6 @@ using System.Threading;
 using System.Text.RegularExpressions;
 
 namespace Evletia.CommLib.TelnetLib
-
 {
 	/// <summary>
 	/// This enum is used to specify the log file mode.
@@ -318,7 +317,7 @@ namespace Evletia.CommLib.TelnetLib
 
 				// A logging session already open is closed first, so only one StreamWriter is open at
 				// a time.
-				logFile = new StreamWriter(filename, (logFileMode==LogFileMode.Append) ? true : false);
+				logFile = new StreamWriter(filename, logFileMode == LogFileMode.Append);
 			}
 		}
 
@@ -712,9 +711,8 @@ namespace Evletia.CommLib.TelnetLib
             // what is left of connectTimeout minus 100 ms, so connectEvent is set only after that.
             if (connectingSynchronously)
             {
-                // Ticks / 10000 gives milliseconds; for example 200000000 ticks after connectStart
-                // is 20000 ms, which leaves nothing of a 20000 ms timeout.
-                Int32 span = (Int32)((DateTime.Now.Subtract(connectStart)).Ticks / 10000);
+                // milliseconds since connectStart
+                Int32 span = (Int32)((DateTime.Now.Subtract(connectStart)).Ticks / TimeSpan.TicksPerMillisecond);
                 span = connectTimeout - span - 100;
                 if (span > 0)
                     welcomeTextEvent.WaitOne(span, false);
