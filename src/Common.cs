@@ -47,9 +47,9 @@ namespace Evletia.CommLib
 				// System IPAddess is big endian
 				long ipNetworkCode = 0;
 				int i = 0;
-				foreach (string octect in hostAddress.Split(new char[]{'.'}))
+				foreach (string octet in hostAddress.Split(new char[]{'.'}))
 				{
-					ipNetworkCode += ((int.Parse(octect) % 256) * (long)(Math.Pow(256, (i++))));
+					ipNetworkCode += ((int.Parse(octet) % 256) * (long)(Math.Pow(256, (i++))));
 				}
 				
 				return (new IPAddress(ipNetworkCode));
